@@ -105,7 +105,7 @@ namespace xsend
 		    }
 		    switch (xsend.status)
 		    {
-			case cXmodem1KSend.eStatus.SUCCESS:
+			case cXmodem1KSend.eStatus.COMPLETE:
 			    result = 0;
 			    Console.WriteLine("\nComplete");
 			    break;
