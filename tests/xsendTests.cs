@@ -37,12 +37,8 @@ namespace xsend.tests
 
         private Process Start(string file, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "xsend.dll"));
-            info.ArgumentList.Add(file);
-            foreach (string arg in args)
-                info.ArgumentList.Add(arg);
-            return Process.Start(info);
+            string[] command = { Path.Combine(AppContext.BaseDirectory, "xsend.dll"), file };
+            return Process.Start(new ProcessStartInfo("dotnet", command.Concat(args)) { WorkingDirectory = dir, RedirectStandardOutput = true });
         }
 
         // Wait until xsend holds ttyA open: what comes before that is dropped
@@ -86,12 +82,8 @@ namespace xsend.tests
             Process xsend = Start("in.bin", "ttyA");
             WaitForPortOpen(xsend);
 
-            ProcessStartInfo info = new ProcessStartInfo("socat") { WorkingDirectory = dir };
-            info.ArgumentList.Add("-t");
-            info.ArgumentList.Add("3");
-            info.ArgumentList.Add("FILE:ttyB,raw,echo=0");
-            info.ArgumentList.Add("EXEC:rx -c out.bin");
-            Process rx = Process.Start(info);
+            string[] receiver = { "-t", "3", "FILE:ttyB,raw,echo=0", "EXEC:rx -c out.bin" };
+            Process rx = Process.Start(new ProcessStartInfo("socat", receiver) { WorkingDirectory = dir });
 
             string output = Finish(xsend, 60);
             Assert.True(rx.WaitForExit(30000));
