@@ -93,12 +93,20 @@ namespace xsend.tests
         }
 
         [Fact]
-        public void Missing_file_is_named()
+        public void Missing_or_locked_file_is_a_file_error()
         {
             Process xsend = Start("nosuch.bin", "ttyA");
             string output = Finish(xsend, 30);
             Assert.Contains("File nosuch.bin not found", output);
             Assert.Equal(255, xsend.ExitCode);
+
+            MakeFile("in.bin", 100);
+            using (new FileStream(InDir("in.bin"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                xsend = Start("in.bin", "ttyA");
+                Assert.Contains("\nFile error", Finish(xsend, 30));
+                Assert.Equal(255, xsend.ExitCode);
+            }
         }
 
         [Fact]

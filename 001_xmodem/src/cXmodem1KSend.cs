@@ -139,11 +139,20 @@ namespace xmodem
             byte sequence = 1;                  // send block sequence counter
             byte ch;
 
-            FileStream fs = new FileStream(file_to_send, FileMode.Open, FileAccess.Read);
+            FileStream fs = null;
+            try
+            {
+                fs = new FileStream(file_to_send, FileMode.Open, FileAccess.Read);
+            }
+            catch
+            {
+                transfer_status = eStatus.FILE_ERROR;   // missing or locked: the port is not opened
+            }
 
             try
             {
-                port.Open();                    // open the port using whatever settings were passed to the class constructor
+                if (transfer_status == eStatus.INPROGRESS)
+                    port.Open();                // open the port using whatever settings were passed to the class constructor
             }
             catch
             {
@@ -248,7 +257,7 @@ namespace xmodem
                                 sequence++;
                                 byteswritten += buffer.Length;          // keep track of the number of bytes sent so far
 
-                                transfer_progress = (byteswritten * 100) / (int)fs.Length;
+                                transfer_progress = (int)((byteswritten * 100L) / fs.Length);
                                 if (transfer_progress > 100)    // percentage rounding (percentage progress bar limit checker)
                                     transfer_progress = 100;
                             }
@@ -274,7 +283,8 @@ namespace xmodem
                 port.Close();                       // close the port object
             }
 
-            fs.Close();                             // release the file handle
+            if (fs != null)
+                fs.Close();                         // release the file handle
         }       // Thread()
     }           // class cXmodem1KSend
 }               // namespace xmodem
